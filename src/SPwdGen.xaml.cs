@@ -71,11 +71,11 @@ namespace SpgAsm
             string exceptionForOtherPrintable = "-_. ";
 
             _otherPrintable = new ArrayList();
-            for (i = (int)' '; i < (int)'~'; i++)
+            for (i = (int)' '; i <= (int)'~'; i++)
             {
                 char scanned = (char)i;
                 // Letters, digits, brackets and "-_. " are left out because each has its own group
-                // or toggle, so combined groups hold no repeats. The set covers space through '}'
+                // or toggle, so combined groups hold no repeats. The set covers space through '~'
                 // without them.
                 if (!char.IsLetterOrDigit(scanned) && !_brackets.Contains(scanned) && exceptionForOtherPrintable.IndexOf(scanned) == -1)
                     _otherPrintable.Add(scanned);
