@@ -1078,12 +1078,11 @@ namespace SpgAsm
             int passwordLength = PasswordLength;
             char[] passwordBytes = new char[passwordLength];
 
-            // One random byte per position picks that position's character. A separate set of
-            // bytes below places the forced characters.
+            // Four random bytes, drawn afresh for each position, pick that position's character. A
+            // separate set of bytes below places the forced characters.
             RNGCryptoServiceProvider rndGen = new RNGCryptoServiceProvider();
             byte[] rndBytes;
-            rndBytes = new byte[passwordLength];
-            rndGen.GetBytes(rndBytes);
+            rndBytes = new byte[4];
 
             ForceType[] forceArray = new ForceType[passwordLength];
             int i;
@@ -1101,15 +1100,15 @@ namespace SpgAsm
                     rndGen.GetBytes(forcedBytes);
                     int indexOfRandom = 0;
                     for (i = 0; i < NumForcedUpperCase; i++, indexOfRandom++)
-                        DistributeForced(ref forceArray, ForceType.UpperCase, forcedBytes[indexOfRandom]);
+                        DistributeForced(ref forceArray, ForceType.UpperCase, forcedBytes[indexOfRandom], rndGen);
                     for (i = 0; i < NumForcedLowerCase; i++, indexOfRandom++)
-                        DistributeForced(ref forceArray, ForceType.LowerCase, forcedBytes[indexOfRandom]);
+                        DistributeForced(ref forceArray, ForceType.LowerCase, forcedBytes[indexOfRandom], rndGen);
                     for (i = 0; i < NumForcedDigits; i++, indexOfRandom++)
-                        DistributeForced(ref forceArray, ForceType.Digit, forcedBytes[indexOfRandom]);
+                        DistributeForced(ref forceArray, ForceType.Digit, forcedBytes[indexOfRandom], rndGen);
                     for (i = 0; i < NumForcedOther; i++, indexOfRandom++)
-                        DistributeForced(ref forceArray, ForceType.Other, forcedBytes[indexOfRandom]);
+                        DistributeForced(ref forceArray, ForceType.Other, forcedBytes[indexOfRandom], rndGen);
                     for (i = 0; i < NumForcedSpecified; i++, indexOfRandom++)
-                        DistributeForced(ref forceArray, ForceType.Specified, forcedBytes[indexOfRandom]);
+                        DistributeForced(ref forceArray, ForceType.Specified, forcedBytes[indexOfRandom], rndGen);
                 }
             }
             else if (IsPasswordHexadecimal)
@@ -1166,14 +1165,24 @@ namespace SpgAsm
                         InfraTools.GetString("SpgNoSourceLine1"), InfraTools.GetString("SpgNoSourceLine2")),
                         InfraTools.GetString("Caption"), MessageBoxButton.OK, MessageBoxImage.Error);
                     textExclude.Focus();
+                    rndGen.Dispose();
                     return;
                 }
 
-                // The byte is reduced modulo the group size. In hexadecimal mode a byte of 183
-                // gives 183 % 16 = 7, the character '7'.
+                // The four bytes give a number from 0 to int.MaxValue, drawn again while it lies at or
+                // above the largest multiple of the group size, so every character of the group is
+                // equally likely. The number is then reduced modulo the group size: in hexadecimal
+                // mode 183 gives 183 % 16 = 7, the character '7'.
+                int rnd;
+                do
+                {
+                    rndGen.GetBytes(rndBytes);
+                    rnd = BitConverter.ToInt32(rndBytes, 0) & int.MaxValue;
+                } while (rnd >= int.MaxValue - int.MaxValue % neutralized.Count);
                 passwordBytes[i] = (char)
-                    (neutralized[rndBytes[i] % neutralized.Count]);
+                    (neutralized[rnd % neutralized.Count]);
             }
+            rndGen.Dispose();
 
             string password = String.Empty;
             for (i = 0; i < passwordLength; i++)
@@ -1205,7 +1214,8 @@ namespace SpgAsm
         /// <param name="forceArray"></param>
         /// <param name="forceType"></param>
         /// <param name="rndIndex">Value from current position in rndBytes - each case of same forceType, the rndIndex should be different.</param>
-        private void DistributeForced(ref ForceType[] forceArray, ForceType forceType, int rndIndex)
+        /// <param name="rndGen">Draws a new byte when rndIndex would favour some positions.</param>
+        private void DistributeForced(ref ForceType[] forceArray, ForceType forceType, int rndIndex, RNGCryptoServiceProvider rndGen)
         {
             ArrayList unforcedOpportunities = new ArrayList();
             for (int i = 0; i < forceArray.Length; i++)
@@ -1219,8 +1229,15 @@ namespace SpgAsm
             if (unforcedOpportunities.Count == 0)
                 throw new Exception("bad-call-to-DistributeForced");
 
-            // rndIndex comes from a byte, 0–255, and is reduced onto the free positions. With 20
-            // free positions, 203 picks the fourth one (203 % 20 = 3).
+            // rndIndex comes from a byte, 0–255, drawn again while it lies at or above the largest
+            // multiple of the free positions, so each free position is equally likely. It is then
+            // reduced onto the free positions: with 20, 203 picks the fourth one (203 % 20 = 3).
+            byte[] redraw = new byte[1];
+            while (rndIndex >= 256 - 256 % unforcedOpportunities.Count)
+            {
+                rndGen.GetBytes(redraw);
+                rndIndex = redraw[0];
+            }
             rndIndex %= unforcedOpportunities.Count;
             forceArray[(int)unforcedOpportunities[rndIndex]] = forceType;
         }
