@@ -48,15 +48,15 @@ namespace SpgAsm
             int i;
 
             _lowercase = new ArrayList();
-            for (i = (int)'a'; i <= (int)'z'; i++)
+            for (i = 'a'; i <= 'z'; i++)
                 _lowercase.Add((char)i);
 
             _uppercase = new ArrayList();
-            for (i = (int)'A'; i <= (int)'Z'; i++)
+            for (i = 'A'; i <= 'Z'; i++)
                 _uppercase.Add((char)i);
 
             _digits = new ArrayList();
-            for (i = (int)'0'; i <= (int)'9'; i++)
+            for (i = '0'; i <= '9'; i++)
                 _digits.Add((char)i);
 
             _brackets = new ArrayList();
@@ -71,7 +71,7 @@ namespace SpgAsm
             string exceptionForOtherPrintable = "-_. ";
 
             _otherPrintable = new ArrayList();
-            for (i = (int)' '; i <= (int)'~'; i++)
+            for (i = ' '; i <= '~'; i++)
             {
                 char scanned = (char)i;
                 // Letters, digits, brackets and "-_. " are left out because each has its own group
@@ -83,7 +83,7 @@ namespace SpgAsm
 
             _highAnsi = new ArrayList();
             // Characters 0xA0 to 0xFF inclusive, 96 in all.
-            for (i = (int)'\xa0'; i <= (int)'\xff'; i++)
+            for (i = '\xa0'; i <= '\xff'; i++)
             {
                 char scanned = (char)i;
                 _highAnsi.Add(scanned);
@@ -480,7 +480,7 @@ namespace SpgAsm
                     // exclusions. With the defaults (length 20, lowercase, uppercase and digits
                     // forced once each): 17 × log2(62) + 2 × log2(26) + log2(10) ≈ 101.2 + 9.4 +
                     // 3.3 = 113.9, shown as 113, "Strong".
-                    double bits = ((PasswordLength - NumForced)) * GetBitsForSource(CompoundSource);
+                    double bits = (PasswordLength - NumForced) * GetBitsForSource(CompoundSource);
                     bits += NumForcedLowerCase * GetBitsForSource(_lowercase);
                     bits += NumForcedUpperCase * GetBitsForSource(_uppercase);
                     bits += NumForcedDigits * GetBitsForSource(_digits);
@@ -548,7 +548,7 @@ namespace SpgAsm
             {
                 // The 2.8 power makes the bar grow slowly at first. 64 bits gives 0.5^2.8 ≈ 0.14,
                 // and 128 bits gives 1.
-                return Math.Pow(((double)BitStrength) / ((double)VeryHighStrength), 2.8);
+                return Math.Pow((double)BitStrength / VeryHighStrength, 2.8);
             }
         }
         public double StrengthBorderWidth
