@@ -63,10 +63,7 @@ namespace SpgAsm
             // Eight bracket characters, switched together by UseBrackets.
             string brackets = "[]{}()<>";
             for (i = 0; i < brackets.Length; i++)
-            {
-                char scanned = brackets[i];
-                _brackets.Add(scanned);
-            }
+                _brackets.Add(brackets[i]);
 
             string exceptionForOtherPrintable = "-_. ";
 
@@ -84,10 +81,7 @@ namespace SpgAsm
             _highAnsi = new ArrayList();
             // Characters 0xA0 to 0xFF inclusive, 96 in all.
             for (i = '\xa0'; i <= '\xff'; i++)
-            {
-                char scanned = (char)i;
-                _highAnsi.Add(scanned);
-            }
+                _highAnsi.Add((char)i);
 
             InitializeComponent();
 
@@ -245,8 +239,7 @@ namespace SpgAsm
             if (!param.StartsWith("hwnd="))
                 return;
 
-            int pbBrowserHwndAsInt = Int32.Parse(param.Substring(5));
-            IntPtr pbBrowserHwnd = new IntPtr(pbBrowserHwndAsInt);
+            IntPtr pbBrowserHwnd = new IntPtr(Int32.Parse(param.Substring(5)));
 
             PbClr pbSolution = new PbClrImpl();
 
@@ -1081,8 +1074,7 @@ namespace SpgAsm
             // Four random bytes, drawn afresh for each position, pick that position's character. A
             // separate set of bytes below places the forced characters.
             RNGCryptoServiceProvider rndGen = new RNGCryptoServiceProvider();
-            byte[] rndBytes;
-            rndBytes = new byte[4];
+            byte[] rndBytes = new byte[4];
 
             ForceType[] forceArray = new ForceType[passwordLength];
             int i;
