@@ -85,11 +85,11 @@ namespace SpgAsm
 
             InitializeComponent();
 
-            pwdLink.Click += delegate(Object e, RoutedEventArgs args) { OnPwdLink(); };
+            pwdLink.Click += delegate(Object sender, RoutedEventArgs args) { OnPwdLink(); };
 
             RegisterCommands();
 
-            bralazoLink.Click += delegate(Object e, RoutedEventArgs args) { OnBralazoLink(); };
+            bralazoLink.Click += delegate(Object sender, RoutedEventArgs args) { OnBralazoLink(); };
         }
 
         private void OnBralazoLink()
@@ -354,8 +354,7 @@ namespace SpgAsm
         }
 
         /// <summary>
-        /// The goal is to decrement some num txtboxes that most recently increments minimum
-        ///   as much as the difference
+        /// Lowers the forced counts, the largest first, until their total has dropped by difference.
         /// </summary>
         /// <param name="difference">By how much should we try to lower?</param>
         private void LowerNums(int difference)
@@ -372,7 +371,7 @@ namespace SpgAsm
                 // The names are joined with "Num" and "NumForced" and looked up by reflection, so
                 // renaming any of those properties breaks this loop at run time.
                 string[] categories = new string[] { "LowerCase", "UpperCase", "Digits", "Other", "Specified" };
-                int lengthestLength = 0;
+                int longestLength = 0;
                 foreach (string category in categories)
                 {
                     string propLength = "Num" + category;
@@ -381,13 +380,13 @@ namespace SpgAsm
                     int valueForced = (int)GetType().GetProperty(propForced).GetValue(this, null);
                     // A category qualifies only when its whole count is forced (Use and Force both
                     // on) and above zero. Each step needs at least one such category.
-                    if (valueLength == valueForced && valueLength > lengthestLength)
+                    if (valueLength == valueForced && valueLength > longestLength)
                     {
-                        lengthestLength = valueLength;
+                        longestLength = valueLength;
                         longestProp = propLength;
                     }
                 }
-                GetType().GetProperty(longestProp).SetValue(this, lengthestLength - 1, null);
+                GetType().GetProperty(longestProp).SetValue(this, longestLength - 1, null);
             }
             _loweringNums = false;
         }
@@ -949,7 +948,7 @@ namespace SpgAsm
 
         #endregion
 
-        #region Excluded & Spedified Source
+        #region Excluded & Specified Source
 
         public string Excluded
         {
@@ -1069,7 +1068,7 @@ namespace SpgAsm
             }
 
             int passwordLength = PasswordLength;
-            char[] passwordBytes = new char[passwordLength];
+            char[] passwordChars = new char[passwordLength];
 
             // Four random bytes, drawn afresh for each position, pick that position's character. A
             // separate set of bytes below places the forced characters.
@@ -1171,14 +1170,14 @@ namespace SpgAsm
                     rndGen.GetBytes(rndBytes);
                     rnd = BitConverter.ToInt32(rndBytes, 0) & int.MaxValue;
                 } while (rnd >= int.MaxValue - int.MaxValue % neutralized.Count);
-                passwordBytes[i] = (char)
+                passwordChars[i] = (char)
                     (neutralized[rnd % neutralized.Count]);
             }
             rndGen.Dispose();
 
             string password = String.Empty;
             for (i = 0; i < passwordLength; i++)
-                password += passwordBytes[i];
+                password += passwordChars[i];
 
             Password = password;
             
@@ -1205,7 +1204,7 @@ namespace SpgAsm
         /// </summary>
         /// <param name="forceArray"></param>
         /// <param name="forceType"></param>
-        /// <param name="rndIndex">Value from current position in rndBytes - each case of same forceType, the rndIndex should be different.</param>
+        /// <param name="rndIndex">Value from current position in forcedBytes - each case of same forceType, the rndIndex should be different.</param>
         /// <param name="rndGen">Draws a new byte when rndIndex would favour some positions.</param>
         private void DistributeForced(ref ForceType[] forceArray, ForceType forceType, int rndIndex, RNGCryptoServiceProvider rndGen)
         {
